@@ -24,7 +24,7 @@ namespace EVVETIA.UsbEncoderBridge.Service
 
         private EVVETIA.UsbEncoderBridge.Service.Config.UsbBridgeServiceConfigurationSection usbServiceConfig;
 
-        private List<SymelorUsbEncoderBridge> CurrentBriges;
+        private List<SymelorUsbEncoderBridge> CurrentBridges;
 
         private UsbWatcher _usbWatcher;
 
@@ -44,7 +44,7 @@ namespace EVVETIA.UsbEncoderBridge.Service
         private int countUSBDevices = usblib.HID.HIDManager.GetInfoSets(0, 0).Count;
         private ServiceManager()
         {
-            CurrentBriges = new List<SymelorUsbEncoderBridge>();
+            CurrentBridges = new List<SymelorUsbEncoderBridge>();
         }
 
         private void LoadServiceConfiguration(string configFilePath = null)
@@ -146,12 +146,12 @@ namespace EVVETIA.UsbEncoderBridge.Service
             if (filteredDevices.Any())
             {
                 log.InfoFormat("Encoders Detected: {0}", filteredDevices.Count);
-                CurrentBriges.AddRange(filteredDevices.Select(h => new SymelorUsbEncoderBridge()
+                CurrentBridges.AddRange(filteredDevices.Select(h => new SymelorUsbEncoderBridge()
                 {
                     ServerProxy = h.Value,
                     HidProxy = new SymelorUsbEncoderProxy(h.Key)
                 }));
-                foreach (var bridge in CurrentBriges)
+                foreach (var bridge in CurrentBridges)
                 {
                     log.InfoFormat("Starting Encoder serial:[{0}] server:[{1}:{2}]", bridge.HidProxy.SerialNumber,
                         bridge.ServerProxy.Address, bridge.ServerProxy.Port);
@@ -183,7 +183,7 @@ namespace EVVETIA.UsbEncoderBridge.Service
 
                     for (var i = 0; i < serialNumbers.Count; i++)
                     {
-                        if (CurrentBriges.All(b => b.HidProxy.SerialNumber != serialNumbers[i]))
+                        if (CurrentBridges.All(b => b.HidProxy.SerialNumber != serialNumbers[i]))
                         {
                             // ElementAt(i) relies on the dictionary's key order matching the order
                             // of the serialNumbers list built from Keys above.
@@ -197,13 +197,13 @@ namespace EVVETIA.UsbEncoderBridge.Service
                                 ServerProxy = hidDevice.Value
                             };
 
-                            CurrentBriges.Add(currentBridge);
+                            CurrentBridges.Add(currentBridge);
                             currentBridge.Start();
                         }
                     }
                 }
                 countUSBDevices = usblib.HID.HIDManager.GetInfoSets(0, 0).Count;
-                log.DebugFormat("Usb Device Plugged in: {0} Total Bridges", CurrentBriges.Count);
+                log.DebugFormat("Usb Device Plugged in: {0} Total Bridges", CurrentBridges.Count);
             }
         }
 
@@ -223,20 +223,20 @@ namespace EVVETIA.UsbEncoderBridge.Service
 
                 if (!(encoderPluggedOff || encoderChangedConfig)) return;
 
-                if (CurrentBriges.Any())
+                if (CurrentBridges.Any())
                 {
-                    for (var i = 0; i < CurrentBriges.Count; i++)
+                    for (var i = 0; i < CurrentBridges.Count; i++)
                     {
                         // A config change removes bridges whose device is still present; an unplug
                         // removes bridges whose serial number is gone.
                         if (HasEncoderChangedConfigOrPluggedOff(encoderChangedConfig, serialNumbers, i, encoderPluggedOff))
                         {
-                            log.InfoFormat("Encoder [SN:{0}] successfully removed", CurrentBriges[i].HidProxy.SerialNumber);
-                            var removedBridge = CurrentBriges[i];
+                            log.InfoFormat("Encoder [SN:{0}] successfully removed", CurrentBridges[i].HidProxy.SerialNumber);
+                            var removedBridge = CurrentBridges[i];
                             removedBridge.Stop();
                             // Removing while walking forward needs i-- so the next bridge is not
                             // skipped.
-                            CurrentBriges.RemoveAt(i);
+                            CurrentBridges.RemoveAt(i);
                             removedBridge.Dispose();
                             removedBridge = null;
                             i--;
@@ -245,7 +245,7 @@ namespace EVVETIA.UsbEncoderBridge.Service
                 }
 
                 countUSBDevices = usblib.HID.HIDManager.GetInfoSets(0, 0).Count;
-                log.DebugFormat("Usb Device Plugged out: {0} Remaining Bridges", CurrentBriges.Count);
+                log.DebugFormat("Usb Device Plugged out: {0} Remaining Bridges", CurrentBridges.Count);
             }
         }
 
@@ -255,20 +255,20 @@ namespace EVVETIA.UsbEncoderBridge.Service
         /// </summary>
         private bool HasEncoderChangedConfigOrPluggedOff(bool encoderChangedConfig, List<string> serialNumbers, int i, bool encoderPluggedOff)
         {
-            return (encoderChangedConfig && serialNumbers.Contains(CurrentBriges[i].HidProxy.SerialNumber))
-                                    || (encoderPluggedOff && !serialNumbers.Contains(CurrentBriges[i].HidProxy.SerialNumber));
+            return (encoderChangedConfig && serialNumbers.Contains(CurrentBridges[i].HidProxy.SerialNumber))
+                                    || (encoderPluggedOff && !serialNumbers.Contains(CurrentBridges[i].HidProxy.SerialNumber));
         }
 
         private bool HasEncoderChangedConfig(Dictionary<HIDInfoSet, TcpServerProxy> latestDevices)
         {
-            var hasChanged = latestDevices.Count == CurrentBriges.Count &&
+            var hasChanged = latestDevices.Count == CurrentBridges.Count &&
                 countUSBDevices == usblib.HID.HIDManager.GetInfoSets(0, 0).Count;
             return hasChanged;
         }
 
         private bool HasEncoderPluggedOff(Dictionary<HIDInfoSet, TcpServerProxy> latestDevices)
         {
-            var hasPluggedOff = latestDevices.Count < CurrentBriges.Count;
+            var hasPluggedOff = latestDevices.Count < CurrentBridges.Count;
             return hasPluggedOff;
         }
 
