@@ -74,9 +74,9 @@ namespace EVVETIA.UsbEncoderBridge.Service
         public List<EVVETIA.UsbEncoderBridge.Service.Config.HidInfo> GetHidInfos()
         {
             var hidInfos = new List<EVVETIA.UsbEncoderBridge.Service.Config.HidInfo>();
-            if (usbServiceConfig.HidFiters.Count > 0)
+            if (usbServiceConfig.HidFilters.Count > 0)
             {
-                foreach (HidFilterItem filter in usbServiceConfig.HidFiters)
+                foreach (HidFilterItem filter in usbServiceConfig.HidFilters)
                 {
                     foreach (HidInfo hidInfo in filter.HidInputs)
                     {
@@ -98,12 +98,12 @@ namespace EVVETIA.UsbEncoderBridge.Service
         {
             var filteredHidInfoSet = new Dictionary<HIDInfoSet, TcpServerProxy>();
 
-            if (usbServiceConfig.HidFiters.Count > 0)
+            if (usbServiceConfig.HidFilters.Count > 0)
             {
                 var hidList = usblib.HID.HIDManager.GetInfoSets(0, 0);
                 if (hidList.Any())
                 {
-                    foreach (HidFilterItem filter in usbServiceConfig.HidFiters)
+                    foreach (HidFilterItem filter in usbServiceConfig.HidFilters)
                     {
                         foreach (HidInfo info in filter.HidInputs)
                         {

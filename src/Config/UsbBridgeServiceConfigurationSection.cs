@@ -62,7 +62,7 @@ namespace EVVETIA.UsbEncoderBridge.Service.Config
         /// </summary>
         [ConfigurationCollection(typeof(HidFiltersConfigurationCollection), AddItemName = "Filter"), 
         ConfigurationProperty("HIDFilters")]
-        public HidFiltersConfigurationCollection HidFiters
+        public HidFiltersConfigurationCollection HidFilters
         {
             get
             {
