@@ -22,7 +22,7 @@ namespace EVVETIA.UsbEncoderBridge.Service
     {
         private static readonly ILog log = LogManager.GetLogger("ApiLogger");
 
-        private EVVETIA.UsbEncoderBridge.Service.Config.UsbBridgeServiceConfigurationSection usbServiceConfig;
+        private UsbBridgeServiceConfigurationSection usbServiceConfig;
 
         private List<SymelorUsbEncoderBridge> CurrentBridges;
 
@@ -41,7 +41,7 @@ namespace EVVETIA.UsbEncoderBridge.Service
         /// The HID device count from the last event; HasEncoderChangedConfig compares against it to
         /// tell a config change from a device change.
         /// </summary>
-        private int countUSBDevices = usblib.HID.HIDManager.GetInfoSets(0, 0).Count;
+        private int countUSBDevices = HIDManager.GetInfoSets(0, 0).Count;
         private ServiceManager()
         {
             CurrentBridges = new List<SymelorUsbEncoderBridge>();
@@ -56,14 +56,12 @@ namespace EVVETIA.UsbEncoderBridge.Service
 
                 Configuration config = ConfigurationManager.OpenMappedExeConfiguration(fileMap, ConfigurationUserLevel.None);
                 usbServiceConfig =
-                    config.GetSection(EVVETIA.UsbEncoderBridge.Service.Config.UsbBridgeServiceConfigurationSection.SectionName)
-                        as EVVETIA.UsbEncoderBridge.Service.Config.UsbBridgeServiceConfigurationSection;
+                    config.GetSection(UsbBridgeServiceConfigurationSection.SectionName) as UsbBridgeServiceConfigurationSection;
             }
             else
             {
                 usbServiceConfig =
-                    ConfigurationManager.GetSection(EVVETIA.UsbEncoderBridge.Service.Config.UsbBridgeServiceConfigurationSection
-                        .SectionName) as UsbBridgeServiceConfigurationSection;
+                    ConfigurationManager.GetSection(UsbBridgeServiceConfigurationSection.SectionName) as UsbBridgeServiceConfigurationSection;
             }
 
             // Start fails fast here rather than failing later on a null configuration.
@@ -71,9 +69,9 @@ namespace EVVETIA.UsbEncoderBridge.Service
                 throw new Exception("UsbBridgeServiceConfigurationSection Not Found");
         }
 
-        public List<EVVETIA.UsbEncoderBridge.Service.Config.HidInfo> GetHidInfos()
+        public List<HidInfo> GetHidInfos()
         {
-            var hidInfos = new List<EVVETIA.UsbEncoderBridge.Service.Config.HidInfo>();
+            var hidInfos = new List<HidInfo>();
             if (usbServiceConfig.HidFilters.Count > 0)
             {
                 foreach (HidFilterItem filter in usbServiceConfig.HidFilters)
@@ -100,7 +98,7 @@ namespace EVVETIA.UsbEncoderBridge.Service
 
             if (usbServiceConfig.HidFilters.Count > 0)
             {
-                var hidList = usblib.HID.HIDManager.GetInfoSets(0, 0);
+                var hidList = HIDManager.GetInfoSets(0, 0);
                 if (hidList.Any())
                 {
                     foreach (HidFilterItem filter in usbServiceConfig.HidFilters)
@@ -202,7 +200,7 @@ namespace EVVETIA.UsbEncoderBridge.Service
                         }
                     }
                 }
-                countUSBDevices = usblib.HID.HIDManager.GetInfoSets(0, 0).Count;
+                countUSBDevices = HIDManager.GetInfoSets(0, 0).Count;
                 log.DebugFormat("Usb Device Plugged in: {0} Total Bridges", CurrentBridges.Count);
             }
         }
@@ -244,7 +242,7 @@ namespace EVVETIA.UsbEncoderBridge.Service
                     }
                 }
 
-                countUSBDevices = usblib.HID.HIDManager.GetInfoSets(0, 0).Count;
+                countUSBDevices = HIDManager.GetInfoSets(0, 0).Count;
                 log.DebugFormat("Usb Device Plugged out: {0} Remaining Bridges", CurrentBridges.Count);
             }
         }
@@ -262,7 +260,7 @@ namespace EVVETIA.UsbEncoderBridge.Service
         private bool HasEncoderChangedConfig(Dictionary<HIDInfoSet, TcpServerProxy> latestDevices)
         {
             var hasChanged = latestDevices.Count == CurrentBridges.Count &&
-                countUSBDevices == usblib.HID.HIDManager.GetInfoSets(0, 0).Count;
+                countUSBDevices == HIDManager.GetInfoSets(0, 0).Count;
             return hasChanged;
         }
 
