@@ -236,7 +236,6 @@ namespace EVVETIA.UsbEncoderBridge.Service
                             // skipped.
                             CurrentBridges.RemoveAt(i);
                             removedBridge.Dispose();
-                            removedBridge = null;
                             i--;
                         }
                     }
@@ -259,15 +258,13 @@ namespace EVVETIA.UsbEncoderBridge.Service
 
         private bool HasEncoderChangedConfig(Dictionary<HIDInfoSet, TcpServerProxy> latestDevices)
         {
-            var hasChanged = latestDevices.Count == CurrentBridges.Count &&
+            return latestDevices.Count == CurrentBridges.Count &&
                 countUSBDevices == HIDManager.GetInfoSets(0, 0).Count;
-            return hasChanged;
         }
 
         private bool HasEncoderPluggedOff(Dictionary<HIDInfoSet, TcpServerProxy> latestDevices)
         {
-            var hasPluggedOff = latestDevices.Count < CurrentBridges.Count;
-            return hasPluggedOff;
+            return latestDevices.Count < CurrentBridges.Count;
         }
 
         public void Stop()
