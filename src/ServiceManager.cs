@@ -271,6 +271,14 @@ namespace EVVETIA.UsbEncoderBridge.Service
         {
             log.Info("Stopping Service....");
             _usbWatcher.CancelAsync();
+            lock (_usblock)
+            {
+                foreach (var bridge in CurrentBridges)
+                {
+                    bridge.Dispose();
+                }
+                CurrentBridges.Clear();
+            }
         }
 
         public void Dispose()

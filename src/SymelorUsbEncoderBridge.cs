@@ -32,8 +32,8 @@ namespace EVVETIA.UsbEncoderBridge.Service
 
         private void WorkerOnDoWork(Object sender, DoWorkEventArgs doWorkEventArgs)
         {
-            // The log is created on the worker, so a Stop before the worker has run would see a
-            // null log.
+            // The log is created on the worker, so a Stop before the worker has run finds no log and
+            // logs nothing.
             log = BridgeLogger.AddNamedLogger(HidProxy.SerialNumber);
             log.Info("Bridge Started....");
 			
@@ -69,9 +69,9 @@ namespace EVVETIA.UsbEncoderBridge.Service
 
         public void Stop()
         {
-            log.Info("Bridge Stopped....");
-            ServerProxy.Disconnect();
-            HidProxy.Close();
+            log?.Info("Bridge Stopped....");
+            ServerProxy?.Disconnect();
+            HidProxy?.Close();
         }
 
         public void Start()

@@ -87,6 +87,11 @@ namespace EVVETIA.UsbEncoderBridge.Tests
             hidProxy.SendData(new byte[] { 1 });
             Assert.Equal(4, errors);
             Assert.False(hidProxy.IsOpen);
+
+            // A bridge disposed before it has started, and again after that, throws nothing.
+            var bridge = new SymelorUsbEncoderBridge() { ServerProxy = serverProxy, HidProxy = hidProxy };
+            bridge.Dispose();
+            bridge.Dispose();
         }
     }
 }

@@ -3,6 +3,7 @@ using System.IO;
 using System.Net.Sockets;
 using System.Threading;
 using EVVETIA.UsbEncoderBridge.Service;
+using EVVETIA.UsbEncoderBridge.Service.Config;
 using Xunit;
 
 namespace EVVETIA.UsbEncoderBridge.Tests
@@ -76,6 +77,7 @@ namespace EVVETIA.UsbEncoderBridge.Tests
             var hidInfos = ServiceManager.Instance.GetHidInfos();
             Assert.Equal(2, hidInfos.Count);
             Assert.DoesNotContain(hidInfos, h => h.VendorId == 7);
+            Assert.Equal(80, new UsbBridgeServiceConfigurationSection().DefaultPort);
 
             this.service.EncoderB.Identify("ID-B");
             Wire.AcceptBridge(this.service.SerialServer, "ID-B").Dispose();

@@ -38,10 +38,10 @@ namespace EVVETIA.UsbEncoderBridge.Service.Config
         }
 
         /// <summary>
-        /// Port 80 is used only when the attribute is read back as null; ServiceManager falls back
-        /// to this whenever an entry's ServerPort is not positive.
+        /// Port 80 is used when the attribute is omitted; ServiceManager falls back to this
+        /// whenever an entry's ServerPort is not positive.
         /// </summary>
-        [ConfigurationProperty("DefaultPort", IsRequired = false)]
+        [ConfigurationProperty("DefaultPort", IsRequired = false, DefaultValue = 80)]
         public int DefaultPort
         {
             get
@@ -148,12 +148,12 @@ namespace EVVETIA.UsbEncoderBridge.Service.Config
     }
 
     /// <summary>
-    /// One device entry. A numeric field returns -1 when it reads back as null, and a port that is
-    /// not positive means "use DefaultPort".
+    /// One device entry. A numeric field returns -1 when it is omitted, and a port that is not
+    /// positive means "use DefaultPort".
     /// </summary>
     public class HidInfo : ConfigurationElement
     {
-        [ConfigurationProperty("VendorId", IsRequired = false)]
+        [ConfigurationProperty("VendorId", IsRequired = false, DefaultValue = -1)]
         public int VendorId
         {
             get
@@ -169,7 +169,7 @@ namespace EVVETIA.UsbEncoderBridge.Service.Config
             }
         }
 
-        [ConfigurationProperty("ProductId", IsRequired = false)]
+        [ConfigurationProperty("ProductId", IsRequired = false, DefaultValue = -1)]
         public int ProductId
         {
             get
@@ -211,7 +211,7 @@ namespace EVVETIA.UsbEncoderBridge.Service.Config
             }
         }
 
-        [ConfigurationProperty("ServerPort", IsRequired = false)]
+        [ConfigurationProperty("ServerPort", IsRequired = false, DefaultValue = -1)]
         public int ServerPort
         {
             get
